@@ -204,7 +204,13 @@ namespace Microsoft.Xna.Framework.Net
             {
                 session.Add(session.nextId++, gamertag, HostPort);
             }
-            return Begin(() => session, callback, asyncState);
+            // The caller takes the IAsyncResult and sets its state after this returns: the session is handed on a
+            // frame later, as a network's answer would come.
+            return Begin(() =>
+            {
+                Thread.Sleep(100);
+                return session;
+            }, callback, asyncState);
         }
 
         public static NetworkSession EndCreate(IAsyncResult result)
@@ -224,7 +230,8 @@ namespace Microsoft.Xna.Framework.Net
                 Receive(((IPEndPoint)from).Port, new BinaryReader(new MemoryStream(buffer, 0, length)));
             }
             SendToAll(Message.Ping, writer => writer.Write(Stopwatch.GetTimestamp()), port);
-            while (joined.Count > 0)
+            // Held until the game has attached its handler to the session that it was handed.
+            while (joined.Count > 0 && GamerJoined != null)
             {
                 GamerJoined?.Invoke(this, new GamerJoinedEventArgs(joined.Dequeue()));
             }
