@@ -6,42 +6,35 @@ namespace Mice.Tests
 {
     public class PlayerTests
     {
-        private static MemoryStream Packet(Note note, int x, int y)
+        private static MemoryStream Packet(Note note)
         {
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(stream);
             writer.Write((byte)note);
-            writer.Write(x);
-            writer.Write(y);
+            writer.Write(3);
+            writer.Write(4);
             return stream;
         }
 
-        [Fact]
-        public void MoveReadsXThenY()
+        // A Move note reads X then Y; a None note leaves the location unchanged.
+        [Theory]
+        [InlineData(Note.Move, 3, 4)]
+        [InlineData(Note.None, 0, 0)]
+        public void ApplyReadsOnlyMoves(Note note, int x, int y)
         {
-            Player player = new Player();
-            MemoryStream stream = Packet(Note.Move, 3, 4);
+            MemoryStream stream = Packet(note);
             stream.Position = 0;
-            player.Apply(new BinaryReader(stream));
-            Assert.Equal(new Point(3, 4), player.Location);
-        }
-
-        [Fact]
-        public void NoneLeavesLocationUnchanged()
-        {
             Player player = new Player();
-            MemoryStream stream = Packet(Note.None, 5, 6);
-            stream.Position = 0;
             player.Apply(new BinaryReader(stream));
-            Assert.Equal(Point.Zero, player.Location);
+            Assert.Equal(new Point(x, y), player.Location);
         }
 
         [Fact]
         public void ApplyStreamRewindsFirst()
         {
             Player player = new Player();
-            player.Apply(Packet(Note.Move, 7, 8));
-            Assert.Equal(new Point(7, 8), player.Location);
+            player.Apply(Packet(Note.Move));
+            Assert.Equal(new Point(3, 4), player.Location);
         }
     }
 }
