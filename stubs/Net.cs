@@ -146,6 +146,7 @@ namespace Microsoft.Xna.Framework.Net
         private readonly int maxGamers;
         private readonly List<NetworkGamer> allGamers = new List<NetworkGamer>();
         private readonly Queue<NetworkGamer> joined = new Queue<NetworkGamer>();
+        private readonly byte[] buffer = new byte[ushort.MaxValue];
         private int nextId;
 
         private NetworkSession(int port, int maxGamers)
@@ -222,7 +223,6 @@ namespace Microsoft.Xna.Framework.Net
         // gamers added since the last update.
         public void Update()
         {
-            byte[] buffer = new byte[ushort.MaxValue];
             while (socket.Available > 0)
             {
                 EndPoint from = new IPEndPoint(IPAddress.Any, 0);
@@ -233,7 +233,7 @@ namespace Microsoft.Xna.Framework.Net
             // Held until the game has attached its handler to the session that it was handed.
             while (joined.Count > 0 && GamerJoined != null)
             {
-                GamerJoined?.Invoke(this, new GamerJoinedEventArgs(joined.Dequeue()));
+                GamerJoined(this, new GamerJoinedEventArgs(joined.Dequeue()));
             }
         }
 
