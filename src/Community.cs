@@ -120,11 +120,19 @@ namespace Mice
 
 	    private void EndCreate(IAsyncResult result)
 	    {
-		    Session = NetworkSession.EndCreate(result);
-		    // Lets gamers keep joining after the session has started.
-		    session.AllowJoinInProgress = true;
-		    state = "Session Created";
-		    this.result = null;
+		    try
+		    {
+			    Session = NetworkSession.EndCreate(result);
+			    // Lets gamers keep joining after the session has started.
+			    session.AllowJoinInProgress = true;
+			    state = "Session Created";
+			    this.result = null;
+		    }
+		    catch (Exception e)
+		    {
+			    state = e.Message;
+			    this.result = null;
+		    }
 	    }
 
         public override void Update(GameTime gameTime)

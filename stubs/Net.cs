@@ -197,19 +197,19 @@ namespace Microsoft.Xna.Framework.Net
             return session;
         }
 
-        // Binds the host port at once, so that a second host on this machine fails in the caller's thread.
+        // A second host on this machine fails in EndCreate, as the host port is taken.
         public static IAsyncResult BeginCreate(NetworkSessionType sessionType, int maxLocalGamers, int maxGamers, int privateGamerSlots, NetworkSessionProperties sessionProperties, AsyncCallback callback, object asyncState)
         {
-            NetworkSession session = new NetworkSession(HostPort, maxGamers);
-            foreach (string gamertag in SignedInGamertags(maxLocalGamers))
-            {
-                session.Add(session.nextId++, gamertag, HostPort);
-            }
-            // The caller takes the IAsyncResult and sets its state after this returns: the session is handed on a
-            // frame later, as a network's answer would come.
+            // The caller takes the IAsyncResult and sets its state after this returns: the session is made a frame
+            // later, as a network's answer would come.
             return Begin(() =>
             {
                 Thread.Sleep(100);
+                NetworkSession session = new NetworkSession(HostPort, maxGamers);
+                foreach (string gamertag in SignedInGamertags(maxLocalGamers))
+                {
+                    session.Add(session.nextId++, gamertag, HostPort);
+                }
                 return session;
             }, callback, asyncState);
         }
