@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework;
 
@@ -41,7 +40,6 @@ namespace Mice
 	    {
 		    NetworkSession session = community.Session;
 		    spriteBatch.Begin();
-		    MouseState state = Mouse.GetState();
             spriteBatch.DrawString(font, ActionText, new Vector2(32, 0), Color.Orange);
             spriteBatch.DrawString(font, community.State, new Vector2(32, 32), Color.Red);
 			if (session != null)
@@ -76,7 +74,7 @@ namespace Mice
 			}
 			else
 			{
-				spriteBatch.DrawString(font, string.Format("No Session"), new Vector2(32,64), Color.Red);
+				spriteBatch.DrawString(font, "No Session", new Vector2(32,64), Color.Red);
 			}
 		    spriteBatch.End();
 		    base.Draw(gameTime);
