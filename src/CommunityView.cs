@@ -63,11 +63,11 @@ namespace Mice
                             Color.White);
                         // Centres the name horizontally and places its baseline at the top edge of
                         // the cursor image.
-                        Vector2 gp = 
+                        Vector2 namePosition = 
                             tag.Position 
                             + font.MeasureString(gamer.Gamertag) * new Vector2(-0.5f, -1.0f)
                             - new Vector2(0.0f, texture.Height * 0.5f);
-                        spriteBatch.DrawString(font, gamer.Gamertag, gp, Color.White);
+                        spriteBatch.DrawString(font, gamer.Gamertag, namePosition, Color.White);
                     }
 					nGamer++;
 				}
