@@ -70,12 +70,12 @@ namespace Mice
 		    {
 			    if (session != null)
 			    {
-				    session.GamerJoined -= new EventHandler<GamerJoinedEventArgs>(GamerJoined);
+				    session.GamerJoined -= GamerJoined;
 			    }
 			    session = value;
 			    if (session != null)
 			    {
-				    session.GamerJoined += new EventHandler<GamerJoinedEventArgs>(GamerJoined);
+				    session.GamerJoined += GamerJoined;
 			    }
 		    }
 	    }
@@ -177,9 +177,9 @@ namespace Mice
 						    gamer.ReceiveData(packetReader, out sender);
 						    // Packets from senders without a Player tag are received but
 						    // discarded.
-						    if (sender.Tag is Player)
+						    Player player = sender.Tag as Player;
+						    if (player != null)
 						    {
-							    Player player = sender.Tag as Player;
 							    player.Apply(packetReader);
 						    }
 					    }
